@@ -386,10 +386,10 @@ namespace com.sap.nw.nwbc.browser.ie.controls
             footprintParams[2] = name;
             if (parameters != null)
             {
-                for (int i = 0; i < parameters.Length; i += 2)
+                for (int i = 0; i < parameters.Length; i++)
                 {
-                    footprintParams[i + 3] = " ,Param" + (i + 1) + "=";
-                    footprintParams[i + 4] = parameters[i];
+                    footprintParams[2 * i + 3] = " ,Param" + (i + 1) + "=";
+                    footprintParams[2 * i + 4] = parameters[i];
                 }
             }
             return footprintParams;
