@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using com.sap.nw.nwbc.browser.ie.controls;
+using com.sap.nw.nwbc.model.api.runtime;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -97,6 +98,19 @@ namespace IeBrowserCtrlTests
         }
 
         /// <summary>
+        /// Navigates and pumps until the top-level page has loaded.
+        /// </summary>
+        public static void Load(IeBrowserCtrl browser, string url)
+        {
+            bool loaded = false;
+            EventHandler<IDomContentLoadedEventArgs> handler = (sender, e) => loaded |= e.TopLevel;
+            browser.DomContentLoaded += handler;
+            browser.Navigate(url);
+            Assert.True(Pump(() => loaded), "Not loaded: " + url);
+            browser.DomContentLoaded -= handler;
+        }
+
+        /// <summary>
         /// A window with the browser's control docked, closed with the browser.
         /// </summary>
         public static IeBrowserCtrl Browser()
@@ -158,6 +172,10 @@ namespace IeBrowserCtrlTests
                 string body = new StreamReader(request.InputStream).ReadToEnd();
                 Requests.Enqueue(new Received(request.HttpMethod, request.Url.PathAndQuery, request.Headers, body));
                 string path = request.Url.AbsolutePath;
+                if (path.StartsWith("/slow"))
+                {
+                    Thread.Sleep(1500);
+                }
                 foreach (string header in Headers.TryGetValue(path, out string[] headers) ? headers : new string[0])
                 {
                     context.Response.Headers.Add(header);
