@@ -1,6 +1,7 @@
 // Stand-in for the native Internet Explorer control (the WebBrowser ActiveX control): a plain
 // WinForms Control that renders nothing. It fetches pages with System.Net and raises the
-// control's events in Internet Explorer's order, on the thread that made it.
+// control's events in Internet Explorer's order, on the thread that made it. Page scripts run in
+// Jint, one engine per document.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrowserUtil;
+using Jint;
+using Jint.Runtime;
 
 namespace AxBrowserUtil
 {
@@ -20,6 +23,7 @@ namespace AxBrowserUtil
         private const int INET_E_UNKNOWN_PROTOCOL = -2146697203;
         private const int INET_E_DOWNLOAD_FAILURE = -2146697208;
         private const int CSC_NAVIGATEBACK = 2;
+        private const uint NWMF_SUGGESTWINDOW = 0x40000;
 
         private readonly SynchronizationContext _thread;
         private readonly BrowserWindow _top;
@@ -27,6 +31,7 @@ namespace AxBrowserUtil
         private int _backLoad = -1;
         private int _opticalZoom = 100;
         private object _textSize = 2;
+        private object _external;
 
         public AxNativeBrowser()
         {
@@ -88,6 +93,11 @@ namespace AxBrowserUtil
         {
             string target = TargetFrameName as string;
             BrowserWindow window = string.IsNullOrEmpty(target) ? _top : _top.Find(target);
+            if (window == null)
+            {
+                RequestWindow(URL as string, target, 0);
+                return;
+            }
             Navigate(window, URL as string, Flags, target, PostData as byte[], Headers as string);
         }
 
@@ -110,7 +120,7 @@ namespace AxBrowserUtil
                         return;
                     if (page.Error == 0)
                     {
-                        _top.Document = new HtmlDocument(page.Text);
+                        _top.Document = NewDocument(url, page.Text);
                     }
                     EndLoad(_top);
                 }, null);
@@ -157,18 +167,27 @@ namespace AxBrowserUtil
             }
         }
 
+        /// <summary>
+        /// Calls the page's global function.
+        /// </summary>
         public object InvokeScript(string name, object[] args)
         {
-            return null;
+            return _top.Document.Script.Invoke(name, args ?? new object[0]).ToObject();
         }
 
         public void ExecScript(string code)
         {
+            Exception error = Execute(_top.Document, code, _top.Url);
+            if (error != null)
+                throw error;
         }
 
+        /// <summary>
+        /// The page script's global object.
+        /// </summary>
         public object GetScript()
         {
-            return null;
+            return _top.Document?.Script.Global;
         }
 
         public string GetDocumentText()
@@ -178,11 +197,16 @@ namespace AxBrowserUtil
 
         public void SetDocumentText(string text)
         {
-            _top.Document = new HtmlDocument(text);
+            _top.Document = NewDocument(_top.Url, text);
         }
 
+        /// <summary>
+        /// Scripts see the object as window.external.
+        /// </summary>
         public void SetExternal(object external)
         {
+            _external = external;
+            _top.Document?.Script.SetValue("external", external);
         }
 
         /// <summary>
@@ -234,6 +258,13 @@ namespace AxBrowserUtil
                 if (window.Load == previousLoad)
                 {
                     window.Release();
+                    // A window opened for a script shows its blank page when its first
+                    // navigation does not take place.
+                    if (window.Opened && window.Document == null)
+                    {
+                        int blank = BeginLoad(window);
+                        _thread.Post(state => Loaded(window, blank, "about:blank", new Page("")), null);
+                    }
                 }
                 return;
             }
@@ -290,7 +321,7 @@ namespace AxBrowserUtil
                 return;
             }
             window.Url = url;
-            window.Document = new HtmlDocument(page.Text);
+            window.Document = NewDocument(url, page.Text);
             if (topLevel)
             {
                 LocationURL = url;
@@ -344,7 +375,67 @@ namespace AxBrowserUtil
                 Busy = false;
             }
             DocumentComplete?.Invoke(this, new INativeBrowserEvents_DocumentCompleteEvent { pDisp = window, uRL = window.Url });
+            HtmlDocument document = window.Document;
+            foreach (Match script in Regex.Matches(document.Text, "<script\\b([^>]*)>(.*?)</script>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            {
+                string src = Attribute(script.Groups[1].Value, "src");
+                string source = src == null ? window.Url : new Uri(new Uri(window.Url), src).AbsoluteUri;
+                string code = src == null ? script.Groups[2].Value : Fetch(source, null, null).Text;
+                if (code != null)
+                {
+                    Execute(document, code, source);
+                }
+            }
             window.Release();
+        }
+
+        private HtmlDocument NewDocument(string url, string text)
+        {
+            var script = new Engine();
+            script.SetValue("window", script.Global);
+            script.SetValue("external", _external);
+            script.SetValue("open", new Action<string, string, string>((target, name, features) =>
+                RequestWindow(new Uri(new Uri(url), target).AbsoluteUri, name, features != null ? NWMF_SUGGESTWINDOW : 0)));
+            script.SetValue("close", new Action(() => WindowClosing?.Invoke(this, new INativeBrowserEvents_WindowClosingEvent())));
+            return new HtmlDocument(text, script);
+        }
+
+        /// <summary>
+        /// Runs code in the document's engine; an error is reported through OnScriptError and
+        /// returned.
+        /// </summary>
+        private Exception Execute(HtmlDocument document, string code, string source)
+        {
+            try
+            {
+                document.Script.Execute(code);
+                return null;
+            }
+            catch (Exception e)
+            {
+                var location = (e as JavaScriptException)?.Location.Start;
+                OnScriptError?.Invoke(this, new INativeBrowserEvents_OnScriptErrorEvent
+                {
+                    pVal = new object[] { "errorLine", location?.Line ?? 0, "errorCharacter", location?.Column ?? 0, "errorCode", 0, "errorMessage", e.Message, "errorUrl", source }
+                });
+                return e;
+            }
+        }
+
+        /// <summary>
+        /// A script asks for a window: the handler of NewWindow3 may hand in the dispatch object of
+        /// another browser, which then navigates to url under the window's name.
+        /// </summary>
+        private void RequestWindow(string url, string name, uint flags)
+        {
+            var request = new INativeBrowserEvents_NewWindow3Event { bstrUrl = url, bstrUrlContext = _top.Url, dwFlags = flags };
+            NewWindow3?.Invoke(this, request);
+            if (!request.cancel && request.ppDisp is BrowserWindow opened)
+            {
+                opened.Name = name;
+                opened.Opened = true;
+                opened.Navigate2(url);
+            }
         }
 
         private static string Attribute(string tag, string name)
@@ -487,6 +578,10 @@ namespace AxBrowserUtil
         internal string Url { get; set; }
         internal HtmlDocument Document { get; set; }
         /// <summary>
+        /// Handed to a script's window.open.
+        /// </summary>
+        internal bool Opened { get; set; }
+        /// <summary>
         /// Counts the loads; a load whose number is no longer current raises nothing.
         /// </summary>
         internal int Load { get; private set; }
@@ -548,12 +643,14 @@ namespace AxBrowserUtil
     /// </summary>
     public class HtmlDocument : mshtml.IHTMLDocument2
     {
-        internal HtmlDocument(string text)
+        internal HtmlDocument(string text, Engine script)
         {
             Text = text;
+            Script = script;
         }
 
         internal string Text { get; }
+        internal Engine Script { get; }
         public mshtml.IHTMLElement body { get; } = new HtmlBody();
         public string readyState { get { return "complete"; } }
 
