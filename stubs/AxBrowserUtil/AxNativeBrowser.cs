@@ -24,6 +24,7 @@ namespace AxBrowserUtil
         private const int INET_E_DOWNLOAD_FAILURE = -2146697208;
         private const int CSC_NAVIGATEBACK = 2;
         private const uint NWMF_SUGGESTWINDOW = 0x40000;
+        private const int URLMON_OPTION_USERAGENT = 0x10000001;
 
         private readonly SynchronizationContext _thread;
         private readonly BrowserWindow _top;
@@ -479,9 +480,20 @@ namespace AxBrowserUtil
             {
                 requestHeaders.Add(line);
             }
+            var agent = new StringBuilder(1024);
+            if (requestHeaders["User-Agent"] == null && UrlMkGetSessionOption(URLMON_OPTION_USERAGENT, agent, agent.Capacity, out int agentLength, 0) == 0)
+            {
+                requestHeaders["User-Agent"] = agent.ToString();
+            }
             IHttpTransactionHook hook = InternetSession.TransactionHook;
             if (hook != null && !hook.BeginningTransaction(url, requestHeaders))
                 return new Page(INET_E_DOWNLOAD_FAILURE);
+            var cookies = new StringBuilder(8192);
+            int cookiesLength = cookies.Capacity;
+            if (InternetGetCookieEx(url, null, cookies, ref cookiesLength, 0, IntPtr.Zero))
+            {
+                requestHeaders["Cookie"] = cookies.ToString();
+            }
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.AllowAutoRedirect = true;
             foreach (string name in requestHeaders.AllKeys)
@@ -534,6 +546,12 @@ namespace AxBrowserUtil
                 }
             }
         }
+
+        [DllImport("urlmon.dll", CharSet = CharSet.Ansi)]
+        private static extern int UrlMkGetSessionOption(int dwOption, StringBuilder pBuffer, int dwBufferLength, out int pdwBufferLength, int dwReserved);
+
+        [DllImport("wininet.dll", CharSet = CharSet.Ansi)]
+        private static extern bool InternetGetCookieEx(string lpszUrl, string lpszCookieName, StringBuilder lpszCookieData, ref int lpdwSize, int dwFlags, IntPtr lpReserved);
 
         private class Page
         {
