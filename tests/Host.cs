@@ -79,6 +79,19 @@ namespace IeBrowserCtrlTests
         }
 
         /// <summary>
+        /// Runs body on the UI thread with a new browser in a window, disposed afterwards.
+        /// </summary>
+        public static void InBrowser(Action<IeBrowserCtrl> body)
+        {
+            Run(() =>
+            {
+                IeBrowserCtrl browser = Browser();
+                body(browser);
+                browser.Dispose();
+            });
+        }
+
+        /// <summary>
         /// Pumps the Dispatcher and WinForms until condition holds or the time is up.
         /// </summary>
         public static bool Pump(Func<bool> condition, int milliseconds = 10000)

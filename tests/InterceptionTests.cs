@@ -29,9 +29,8 @@ namespace IeBrowserCtrlTests
             _server.Pages["/page"] = "<script src='blocked.js'></script><script src='lib.js'></script>";
             _server.Pages["/lib.js"] = "var loaded = true;";
             _server.Pages["/dropped"] = "dropped";
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 var requests = new ConcurrentQueue<string>();
                 var responses = new ConcurrentQueue<string>();
                 browser.ResourceDownloadStarting += (s, e) => { requests.Enqueue(e.Url + " " + e.Headers.Contains("User-Agent")); e.Cancel = e.Url.EndsWith("blocked.js"); };
@@ -45,7 +44,6 @@ namespace IeBrowserCtrlTests
                 browser.Navigate(_server.Root + "dropped");
                 Assert.True(Host.Pump(() => failures == 1));
                 Assert.Equal(_server.Root + "page", browser.LocationUrl);
-                browser.Dispose();
             });
         }
 
@@ -53,9 +51,8 @@ namespace IeBrowserCtrlTests
         public void SyncedCookiesGoWithTheSameRequest()
         {
             _server.Pages["/sync/page"] = "page";
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 var looked = new List<string>();
                 browser.SyncLocalCookies += url =>
                 {
@@ -70,7 +67,6 @@ namespace IeBrowserCtrlTests
                 Assert.Equal("synced=2", Request("/sync/page?a").Headers["Cookie"]);
                 Host.Load(browser, _server.Root + "sync/page");
                 Assert.Null(Request("/sync/page").Headers["Cookie"]);
-                browser.Dispose();
             });
         }
 
@@ -81,16 +77,14 @@ namespace IeBrowserCtrlTests
             _server.Headers["/page"] = new[] { "X-UA-Compatible: IE=8" };
             _server.Pages["/frame"] = "frame";
             _server.Headers["/frame"] = new[] { "X-UA-Compatible: IE=edge" };
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 browser.IsRunningInRemoteContext = true;
                 Host.Load(browser, _server.Root + "page");
                 Assert.Equal("IE=8", browser.GetEmulationMode());
                 Assert.DoesNotContain("MSIE", Request("/page").Headers["User-Agent"]);
                 Assert.Contains("MSIE 8.0", Request("/frame").Headers["User-Agent"]);
                 browser.AdaptUserAgent(null);
-                browser.Dispose();
             });
         }
 

@@ -22,9 +22,8 @@ namespace IeBrowserCtrlTests
         {
             _server.Pages["/page"] = "<html><head><title>First page</title></head><body>Hello</body></html>";
             string url = _server.Root + "page";
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 var events = new List<string>();
                 browser.NavigationStarting += (s, e) => events.Add("NavigationStarting " + e.Url + " " + e.TopLevel);
                 browser.NavigationCompleted += (s, e) => events.Add("NavigationCompleted " + e.Url + " " + e.TopLevel);
@@ -34,7 +33,6 @@ namespace IeBrowserCtrlTests
                 Assert.Equal(new[] { "NavigationStarting " + url + " True", "NavigationCompleted " + url + " True", "DomContentLoaded " + url + " True" }, events);
                 Assert.Equal("First page", browser.DocumentTitle);
                 Assert.Equal(url, browser.LocationUrl);
-                browser.Dispose();
             });
         }
 
@@ -42,9 +40,8 @@ namespace IeBrowserCtrlTests
         public void CancelledNavigationStartingStopsTheNavigation()
         {
             _server.Pages["/page"] = "<html><body>Hello</body></html>";
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 bool completed = false;
                 browser.NavigationStarting += (s, e) => e.Cancel = true;
                 browser.NavigationCompleted += (s, e) => completed = true;
@@ -52,7 +49,6 @@ namespace IeBrowserCtrlTests
                 Host.Pump(() => completed, 1000);
                 Assert.False(completed);
                 Assert.Empty(_server.Requests);
-                browser.Dispose();
             });
         }
 
@@ -62,15 +58,13 @@ namespace IeBrowserCtrlTests
             _server.Pages["/form"] = "<html><body>Posted</body></html>";
             string query = "a=1&b=" + new string('x', 2100);
             string url = _server.Root + "form?" + query + "#intent";
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 string started = null;
                 browser.NavigationStarting += (s, e) => started = e.Url;
                 browser.Navigate(url);
                 Assert.True(Host.Pump(() => browser.LocationUrl != null));
                 Assert.Equal(_server.Root + "form#intent", started);
-                browser.Dispose();
             });
             TestServer.Received request = _server.Requests.Single();
             Assert.Equal("POST", request.Method);
@@ -84,15 +78,13 @@ namespace IeBrowserCtrlTests
         {
             string html = "<html><body><p>Some text</p></body></html>";
             _server.Pages["/page"] = html;
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 bool loaded = false;
                 browser.DomContentLoaded += (s, e) => loaded = true;
                 browser.Navigate(_server.Root + "page");
                 Assert.True(Host.Pump(() => loaded));
                 Assert.Equal(html, browser.GetDocumentTextAsync().Result);
-                browser.Dispose();
             });
         }
 
@@ -103,11 +95,9 @@ namespace IeBrowserCtrlTests
             Trace.Listeners.Add(listener);
             try
             {
-                Host.Run(() =>
+                Host.InBrowser(browser =>
                 {
-                    IeBrowserCtrl browser = Host.Browser();
                     browser.EvaluateScript("f", new object[] { "one", "two", "three" });
-                    browser.Dispose();
                 });
             }
             finally

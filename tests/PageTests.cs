@@ -28,21 +28,12 @@ namespace IeBrowserCtrlTests
             _server.Dispose();
         }
 
-        private void InBrowser(Action<IeBrowserCtrl> body)
-        {
-            Host.Run(() =>
-            {
-                IeBrowserCtrl browser = Host.Browser();
-                body(browser);
-                browser.Dispose();
-            });
-        }
 
         [Fact]
         public void FramesLoadBeforeTheirPageAndACancelledFrameShowsTheAbortMessage()
         {
             _server.Pages["/frames"] = "<iframe src=\"page\" name=\"a\"></iframe><iframe src='other' name='b'></iframe>";
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 var loaded = new List<string>();
                 browser.NavigationStarting += (s, e) =>
@@ -65,7 +56,7 @@ namespace IeBrowserCtrlTests
         public void FailuresAreReportedWithTheirCode()
         {
             string file = Path.GetTempFileName();
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 var failures = new List<string>();
                 browser.NavigationFailed += (s, e) => failures.Add(e.Url + " " + e.ErrorCode);
@@ -83,7 +74,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void BackReturnsToThePreviousPage()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 Host.Load(browser, _server.Root + "page");
                 Assert.False(browser.CanGoBack);
@@ -97,7 +88,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void CompleteRefreshLoadsThePageAgainWithoutNavigationEvents()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 Host.Load(browser, _server.Root + "page");
                 int navigations = 0;
@@ -113,7 +104,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void StopEndsTheLoadInProgress()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 bool completed = false;
                 browser.NavigationCompleted += (s, e) => completed = true;
@@ -127,7 +118,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void PageWithoutTitleIsTitledByItsUrl()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 Host.Load(browser, _server.Root + "other");
                 Assert.Equal(_server.Root + "other", browser.DocumentTitle);
@@ -137,7 +128,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void HttpPageIsUnsecure()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 browser.SecurityLevel = SecurityEncryptionLevel.Mixed;
                 Host.Load(browser, _server.Root + "page");
@@ -148,7 +139,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void UserKeysReachTheHost()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 Host.Load(browser, _server.Root + "page");
                 var events = new List<string>();
@@ -167,7 +158,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void ZoomSetBeforeAPageIsAppliedWhenItLoads()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 var native = (AxNativeBrowser)browser.Control;
                 browser.DpiScaleFactor = 1.5;
@@ -187,7 +178,7 @@ namespace IeBrowserCtrlTests
         {
             _server.Pages["/file"] = "data";
             _server.Headers["/file"] = new[] { "Content-Disposition: attachment; filename=data.txt" };
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 Host.Load(browser, _server.Root + "page");
                 IFileDownloadEventArgs download = null;
@@ -203,7 +194,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void LeavingWaitsForTheDownloadThenNavigatesToBlank()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 bool? before = null, left = null;
                 browser.TryLeavePage(result => before = result);
@@ -223,7 +214,7 @@ namespace IeBrowserCtrlTests
         public void FaviconIsTheIconLinkElseTheOriginsFavicon()
         {
             _server.Pages["/icon"] = "<html><head><link rel=\"shortcut icon\" href=\"img/i.png\"></head></html>";
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 var icons = new List<string>();
                 browser.FaviconUrlChanged += (s, e) => { lock (icons) icons.Add(e.Url); };
@@ -252,7 +243,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void ReadyStateAndBusyFollowTheLoad()
         {
-            InBrowser(browser =>
+            Host.InBrowser(browser =>
             {
                 browser.Navigate(_server.Root + "slow");
                 Assert.True(Host.Pump(() => browser.Busy && browser.ReadyState == WebBrowserReadyState.Loading));

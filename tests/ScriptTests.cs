@@ -17,22 +17,13 @@ namespace IeBrowserCtrlTests
             _server.Dispose();
         }
 
-        private void InBrowser(string page, Action<IeBrowserCtrl> body)
-        {
-            _server.Pages["/page"] = page;
-            Host.Run(() =>
-            {
-                IeBrowserCtrl browser = Host.Browser();
-                body(browser);
-                browser.Dispose();
-            });
-        }
 
         [Fact]
         public void PageScriptsRunAndTheHostCallsThem()
         {
             _server.Pages["/lib.js"] = "function add(a, b) { return a + b + offset; }";
-            InBrowser("<script src='lib.js'></script><script>var offset = 1; function fail() { throw new Error('broken'); }</script>", browser =>
+            _server.Pages["/page"] = "<script src='lib.js'></script><script>var offset = 1; function fail() { throw new Error('broken'); }</script>";
+            Host.InBrowser(browser =>
             {
                 Host.Load(browser, _server.Root + "page");
                 Assert.NotNull(browser.JavascriptObject);
@@ -48,7 +39,7 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void InvokeJsObjectMethodCallsByReflection()
         {
-            InBrowser("", browser =>
+            Host.InBrowser(browser =>
             {
                 Assert.Equal("ABC", browser.InvokeJsObjectMethod("abc", "ToUpperInvariant", null).Result);
                 Assert.False(browser.InvokeJsObjectMethod("abc", "Missing", null).Success);
@@ -58,7 +49,8 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void ScriptErrorsReachTheHostAndTheDebugTools()
         {
-            InBrowser("<script>\nvar a = 1;\nundefinedFunction();\n</script>", browser =>
+            _server.Pages["/page"] = "<script>\nvar a = 1;\nundefinedFunction();\n</script>";
+            Host.InBrowser(browser =>
             {
                 var errors = new List<string>();
                 browser.JavascriptError += errors.Add;
@@ -73,7 +65,8 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void ScriptsSeeTheHostsExternal()
         {
-            InBrowser("<script>window.external.Ready('from page');</script>", browser =>
+            _server.Pages["/page"] = "<script>window.external.Ready('from page');</script>";
+            Host.InBrowser(browser =>
             {
                 var external = new External();
                 var available = new List<string>();
@@ -90,7 +83,8 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void WindowOpenRequestsANewWindow()
         {
-            InBrowser("<script>function openIt(url, features) { window.open(url, 'win', features); }</script>", browser =>
+            _server.Pages["/page"] = "<script>function openIt(url, features) { window.open(url, 'win', features); }</script>";
+            Host.InBrowser(browser =>
             {
                 var requests = new List<INewWindowRequestedEventArgs>();
                 browser.NewWindowRequested += (s, e) => { requests.Add(e); e.Cancel = e.Url.EndsWith("cancelled"); };
@@ -112,7 +106,8 @@ namespace IeBrowserCtrlTests
         {
             _server.Pages["/second"] = "second";
             _server.Pages["/third"] = "third";
-            InBrowser("<script>function openIt(url) { window.open(url, 'win', null); }</script>", browser =>
+            _server.Pages["/page"] = "<script>function openIt(url) { window.open(url, 'win', null); }</script>";
+            Host.InBrowser(browser =>
             {
                 var windows = new List<IeBrowserCtrl>();
                 var failures = new List<INavigationFailedEventArgs>();
@@ -141,7 +136,8 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void WindowCloseAsksTheHost()
         {
-            InBrowser("", browser =>
+            _server.Pages["/page"] = "";
+            Host.InBrowser(browser =>
             {
                 int closing = 0;
                 browser.Closing += (s, e) => closing++;

@@ -39,9 +39,8 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void AdaptUserAgentFollowsTheDocumentMode()
         {
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 Assert.Equal("Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 10.0; WOW64; Trident/7.0)", Agent(browser, "EmulateIE8"));
                 Assert.Equal("Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 10.0; WOW64; Trident/7.0)", Agent(browser, "IE=9,10"));
                 Assert.Equal(Original, Agent(browser, "IE=edge"));
@@ -51,7 +50,6 @@ namespace IeBrowserCtrlTests
                 Assert.Equal(Original, Agent(browser, "IE=9"));
                 Assert.Equal("Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 10.0; WOW64; Trident/7.0)", Agent(browser, "IE=7"));
                 browser.AdaptUserAgent(null);
-                browser.Dispose();
             });
         }
 
@@ -72,9 +70,8 @@ namespace IeBrowserCtrlTests
         [Fact]
         public void RemoteContextRegistersTheBrowserAndItsDocuments()
         {
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 browser.IsRunningInRemoteContext = true;
                 Assert.Same(browser.Control, Registered(browser.NativeBrowserMonikerName));
                 Assert.Null(browser.DebugTools);
@@ -82,7 +79,6 @@ namespace IeBrowserCtrlTests
                 Host.Load(browser, _server.Root + "page");
                 Assert.Equal(Original, Last.Headers["User-Agent"]);
                 Assert.NotNull(Registered(browser.DocumentMonikerName));
-                browser.Dispose();
             });
         }
 
@@ -93,14 +89,12 @@ namespace IeBrowserCtrlTests
             {
                 key.SetValue("Version", "9.11.19041.0");
                 key.DeleteValue("svcVersion", false);
-                Host.Run(() =>
+                Host.InBrowser(browser =>
                 {
-                    IeBrowserCtrl browser = Host.Browser();
                     Assert.Equal("9.11.19041.0", browser.BrowserVersion);
                     key.SetValue("svcVersion", "11.1.19041.0");
                     Assert.Equal("11.1.19041.0", browser.BrowserVersion);
                     Assert.Equal("Internet Explorer", browser.BrowserEngine);
-                    browser.Dispose();
                 });
             }
         }
@@ -109,9 +103,8 @@ namespace IeBrowserCtrlTests
         public void CookiesWrittenToWinInetGoWithTheNextRequest()
         {
             var page = new Uri(_server.Root + "page");
-            Host.Run(() =>
+            Host.InBrowser(browser =>
             {
-                IeBrowserCtrl browser = Host.Browser();
                 WinInetHelper.SetCookie(page, new Cookie("session", "abc"));
                 WinInetHelper.SetCookie(page, new Cookie("other", "1", "/elsewhere"));
                 Host.Load(browser, page.AbsoluteUri);
@@ -119,7 +112,6 @@ namespace IeBrowserCtrlTests
                 WinInetHelper.SetCookie(page, new Cookie("session", "abc") { Expired = true });
                 Host.Load(browser, page.AbsoluteUri);
                 Assert.Null(Last.Headers["Cookie"]);
-                browser.Dispose();
             });
         }
     }
