@@ -763,7 +763,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                     int ret = UrlMkSetSessionOption(URLMON_OPTION_USERAGENT, value, value.Length, 0);
                     // The cached value is updated only on success, so a failed attempt is retried
                     // by the next assignment.
-                    if (ret > 0)
+                    if (ret < 0)
                     {
                         Log<Ambits.Browser>.Error("Could not set user agent: status= ", ret, ", agentToSet= ", value);
                         return;
@@ -976,6 +976,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
             {
                 try
                 {
+                    _leavingWhileBusyRequested = null;
                     Busy = false;
                     _axBrowserCtrl.SetDocumentText("Leaving page timed out. Closing tab forcefully.");
                 }
@@ -1280,7 +1281,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                         var browser = _namedFrames[navData.TargetFrameName];
                         browser.Stop();
                         browser.Navigate(navData);
-                        NavigationFailed(this, new NavigationFailedEventArgs(navData.Url, IsTopLevel(ev.pDisp), browser));
+                        NavigationFailed?.Invoke(this, new NavigationFailedEventArgs(navData.Url, IsTopLevel(ev.pDisp), browser));
                         ev.cancel = true;
                         return;
                     }

@@ -187,7 +187,7 @@ namespace IeBrowserCtrlTests
                 string path = request.Url.AbsolutePath;
                 if (path.StartsWith("/slow"))
                 {
-                    Thread.Sleep(1500);
+                    Thread.Sleep(path == "/slowest" ? 6000 : 1500);
                 }
                 foreach (string header in Headers.TryGetValue(path, out string[] headers) ? headers : new string[0])
                 {

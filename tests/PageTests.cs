@@ -211,6 +211,23 @@ namespace IeBrowserCtrlTests
         }
 
         [Fact]
+        public void LeavingADownloadPastFiveSecondsIsForcedOnce()
+        {
+            _server.Pages["/slowest"] = "<html><body>Slowest</body></html>";
+            Host.InBrowser(browser =>
+            {
+                int calls = 0;
+                Host.Load(browser, _server.Root + "page");
+                browser.Navigate(_server.Root + "slowest");
+                Host.Pump(() => false, 300);
+                browser.TryLeavePage(result => calls++);
+                Assert.True(Host.Pump(() => calls > 0));
+                Host.Pump(() => false, 1500);
+                Assert.Equal(1, calls);
+            });
+        }
+
+        [Fact]
         public void FaviconIsTheIconLinkElseTheOriginsFavicon()
         {
             _server.Pages["/icon"] = "<html><head><link rel=\"shortcut icon\" href=\"img/i.png\"></head></html>";
