@@ -735,23 +735,23 @@ namespace com.sap.nw.nwbc.browser.ie.controls
             }
         }
 
-        private string _currentlUserAgent;
+        private string _currentUserAgent;
 
         private string CurrentUserAgent
         {
             get
             {
-                if (_currentlUserAgent == null)
+                if (_currentUserAgent == null)
                 {
-                    _currentlUserAgent = OriginalUserAgent;
+                    _currentUserAgent = OriginalUserAgent;
                 }
-                return _currentlUserAgent;
+                return _currentUserAgent;
             }
             set
             {
                 if (value.IsSet())
                 {
-                    if (_currentlUserAgent == value)
+                    if (_currentUserAgent == value)
                     {
                         Log.Verbose("Skip setting of identical user agent.");
                         return;
@@ -768,7 +768,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                         Log<Ambits.Browser>.Error("Could not set user agent: status= ", ret, ", agentToSet= ", value);
                         return;
                     }
-                    _currentlUserAgent = value;
+                    _currentUserAgent = value;
                 }
             }
         }
