@@ -793,15 +793,15 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                     // EmulateIE11: Mozilla/5.0 (compatible; MSIE 11.0; ...)
                     // IE=edge: Mozilla/5.0 (...; rv:11.0) like Gecko
                     int ieVersionStart;
-                    const string EmulateIE8 = "EmulateIE";
-                    const string EmulateIE9 = "IE=";
-                    if ((ieVersionStart = documentMode.IndexOf(EmulateIE8, StringComparison.InvariantCultureIgnoreCase)) >= 0)
+                    const string EmulateIEPrefix = "EmulateIE";
+                    const string IEVersionPrefix = "IE=";
+                    if ((ieVersionStart = documentMode.IndexOf(EmulateIEPrefix, StringComparison.InvariantCultureIgnoreCase)) >= 0)
                     {
-                        ieVersionStart += EmulateIE8.Length;
+                        ieVersionStart += EmulateIEPrefix.Length;
                     }
-                    else if ((ieVersionStart = documentMode.IndexOf(EmulateIE9, StringComparison.InvariantCultureIgnoreCase)) >= 0)
+                    else if ((ieVersionStart = documentMode.IndexOf(IEVersionPrefix, StringComparison.InvariantCultureIgnoreCase)) >= 0)
                     {
-                        ieVersionStart += EmulateIE9.Length;
+                        ieVersionStart += IEVersionPrefix.Length;
                     }
                     if (ieVersionStart >= 0)
                     {
