@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -563,7 +562,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
             }
             using (new Footprint<Ambits.Browser>(null, ", Url=", navData.Url, ", PostBody=", postBody?.ToString(), ", Headers=", navData.HeaderString, ", TargetFrameName=", navData.TargetFrameName))
             {
-                var oURL = (object)navData.Url;
+                object oURL = navData.Url;
                 object oPostData = navData.PostData;
                 object oHeaderString = navData.HeaderString;
                 object oTargetFrameName = navData.TargetFrameName;
@@ -1185,7 +1184,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                                 _fileDownLoadStarted = null;
                                 // Completion is reported with progress 100, the last accepted URL
                                 // and no file information.
-                                FileDownload.Invoke(this, new FileDownloadEventArgs(_currentUrl, (FileInfo)null, 100));
+                                FileDownload.Invoke(this, new FileDownloadEventArgs(_currentUrl, null, 100));
                             }
                         }
                     }
@@ -1556,7 +1555,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                 UpdateReadystate();
                 if (FileDownload == null || ev.activeDocument)
                     return;
-                FileDownloadEventArgs dlArgs = new FileDownloadEventArgs(_currentUrl, (FileInfo)null, 0);
+                FileDownloadEventArgs dlArgs = new FileDownloadEventArgs(_currentUrl, null, 0);
                 FileDownload(this, dlArgs);
                 if (dlArgs.Cancel)
                 {
